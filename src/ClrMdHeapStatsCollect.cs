@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Diagnostics.Runtime;
+using System.Web.Script.Serialization;
+using System.IO;
+using System.Threading;
+
+internal class ObjectStats
+{
+    public string type { get; set; }
+    public int count { get; set; }
+    public ulong totalSize { get; set; }
+}
+
+/// <summary>
+/// Same capture pattern as thread dumps, but attach exceptions are not caught here and propagate to
+/// Main.
+/// </summary>
+class HeapStatsCollector
+{
+    // Multiple snapshots in one file, 10s apart (same pattern as ThreadDumpCollector).
+    private const int HeapStatsCaptureCount = 3;
+    private const int HeapStatsIntervalMilliseconds = 10000;
+
+    public static void StartCapture(string targetPid, string filePath)
+    {
+        if (!int.TryParse(targetPid, out int pid))
+        {
+            Console.WriteLine("Invalid PID.");
+            return;
+        }
+
+        var ser = new JavaScriptSerializer();
+        ser.MaxJsonLength = int.MaxValue;
+
+        var snapshots = new List<List<ObjectStats>>(capacity: HeapStatsCaptureCount);
+
+        for (int ih = 1; ih <= HeapStatsCaptureCount; ih++)
+        {
+            if (ih > 1)
+            {
+                Console.WriteLine("Waiting {0} ms before heap snapshot {1}/{2}...", HeapStatsIntervalMilliseconds, ih, HeapStatsCaptureCount);
+                Thread.Sleep(HeapStatsIntervalMilliseconds);
+            }
+            using (var dataTarget = DataTarget.AttachToProcess(pid, 5000, AttachFlag.Passive))
+            {
+                if (!ClrAttachHelper.TryCreateRuntime(dataTarget, out var runtime, out var errorMessage))
+                {
+                    ClrAttachHelper.WriteFailureToConsoleAndLog(errorMessage);
+                    return;
+                }
+
+                Console.WriteLine("=== Heap stats snapshot {0}/{1} ===", ih, HeapStatsCaptureCount);
+
+                var stats = new List<ObjectStats>();
+                if (runtime.Heap.CanWalkHeap)
+                {
+                    // Ordinal keys so type names differing only by case or culture stay separate.
+                    Dictionary<string, (int count, ulong totalSize)> typeSummary = new Dictionary<string, (int, ulong)>(StringComparer.Ordinal);
+
+                    int segmentCount = 0;
+                    foreach (var segment in runtime.Heap.Segments)
+                    {
+                        segmentCount++;
+
+                        int objectCount = 0;
+                        ulong start = segment.ObjectRange.Start;
+                        ulong end = segment.ObjectRange.Length + start;
+
+                        ulong obj = start;
+                        // Skips leading free blocks; a zero size stops the skip to avoid an
+                        // endless loop.
+                        while (runtime.Heap.GetTypeName(obj) == "Free" && obj < end)
+                        {
+                            ulong size = runtime.Heap.GetSize(obj);
+                            if (size == 0)
+                                break;
+
+                            obj += size;
+                        }
+
+                        while (obj < end)
+                        {
+                            ClrType type = runtime.Heap.GetObjectType(obj);
+                            // Assumes every address reached resolves to a type; a null type throws
+                            // out of the capture.
+                            var typeName = type.Name;
+
+                            ulong size;
+                            try
+                            {
+                                size = type.GetSize(obj);
+                                // A zero size would never advance obj, so the rest of the segment
+                                // is abandoned.
+                                if (size == 0)
+                                    break; // Can't walk any further in this segment
+                            }
+                            catch
+                            {
+                                break; // Can't walk any further in this segment
+                            }
+
+                            if (!(typeSummary.TryGetValue(typeName, out var existing_Count)))
+                            {
+                                existing_Count = (0, 0);
+                            }
+
+                            typeSummary[typeName] = (
+                                existing_Count.count + 1,
+                                existing_Count.totalSize + size
+                            );
+
+                            objectCount++;
+                            // Advances by the object's size, e.g. a 24-byte object at 0x1000 moves
+                            // to 0x1018.
+                            obj += type.GetSize(obj);
+                        }
+
+                    }
+
+                    foreach (var kvp in typeSummary)
+                    {
+                        Console.WriteLine($"kvp.Key : {kvp.Key}, Count : {kvp.Value.count}, Size, : {kvp.Value.totalSize}");
+                        stats.Add(new ObjectStats
+                        {
+                            type = kvp.Key,
+                            count = kvp.Value.count,
+                            totalSize = kvp.Value.totalSize
+                        });
+                    }
+                }
+                else
+                {
+                    Console.WriteLine("Cannot walk heap. Possibly due to GC in progress or partial capture.");
+                }
+
+                // An unwalkable heap still produces an empty list, keeping snapshot count and file
+                // numbering aligned.
+                snapshots.Add(stats);
+
+                string jsonOneSnapshot = ser.Serialize(stats);
+                string perSnapshotFileName = $"heap_stats_{pid}_{ih}.json";
+                string perSnapshotPath = Path.Combine(filePath, perSnapshotFileName);
+                File.WriteAllText(perSnapshotPath, jsonOneSnapshot);
+                Console.WriteLine("Written JSON to " + perSnapshotPath);
+            }
+        }
+
+        string json = ser.Serialize(snapshots);
+
+        string mergedFileName = $"heap_stats_{pid}.json";
+        string targetPath = Path.Combine(filePath, mergedFileName);
+        File.WriteAllText(targetPath, json);
+        Console.WriteLine("Written merged heap stats ({0} snapshots) to {1}", HeapStatsCaptureCount, targetPath);
+    }
+}
