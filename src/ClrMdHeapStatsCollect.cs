@@ -64,15 +64,15 @@ class HeapStatsCollector
                         segmentCount++;
 
                         int objectCount = 0;
-                        ulong start = segment.ObjectRange.Start;
-                        ulong end = segment.ObjectRange.Length + start;
+                        ulong start = segment.Start;
+                        ulong end = segment.Length + start;
 
                         ulong obj = start;
                         // Skips leading free blocks; a zero size stops the skip to avoid an
                         // endless loop.
-                        while (runtime.Heap.GetTypeName(obj) == "Free" && obj < end)
+                        while (runtime.Heap.GetObjectType(obj)?.Name == "Free" && obj < end)
                         {
-                            ulong size = runtime.Heap.GetSize(obj);
+                            ulong size = runtime.Heap.GetObjectType(obj).GetSize(obj);
                             if (size == 0)
                                 break;
 

@@ -34,6 +34,17 @@ internal class ThreadDumpInfo
     public HashSet<string> HoldingLocks { get; set; }     // The lock (object address in hex) that this thread is holding
 }
 
+// OS view of one thread; a stat the thread rejects stays null
+internal class OsThreadSnapshot
+{
+    public int? BasePriority { get; set; }
+    public int? CurrentPriority { get; set; }
+    public long? UserProcessorTimeMs { get; set; }
+    public long? PrivilegedProcessorTimeMs { get; set; }
+    public long? TotalProcessorTimeMs { get; set; }
+    public DateTime? StartTimeUtc { get; set; }
+}
+
 internal class ThreadDumpSnapshot
 {
     public string CapturedAt { get; set; }
