@@ -141,6 +141,7 @@ class GCMonitor
         // The writer thread is a foreground thread, so the process cannot exit until the queue is
         // completed and drained.
         writerThread.Join();             // Wait for the writer thread to finish
+        FinishJsonOutput();
 
         Logger.Log("JSON written and file closed.");
     }
@@ -457,6 +458,7 @@ class GCMonitor
                 Timestamp = data.TimeStamp.ToString("o")
 
             };
+            AddEventToActiveCycle(data, allocationTickEv);
         };
         session.Source.Clr.All += data =>
         {
@@ -477,6 +479,7 @@ class GCMonitor
                         Type = GetInt(data.PayloadByName("Type")),
                         Timestamp = data.TimeStamp.ToString("o")
                     };
+                    AddEventToActiveCycle(data, markWithTypeEv);
                 }
                 else if (eventName == "GC/GlobalHeapHistory")
                 {
@@ -541,7 +544,7 @@ class GCMonitor
                         Count = GetInt(data.PayloadByName("Count")),
                         ClrInstanceID = GetInt(data.PayloadByName("ClrInstanceID"))
                     };
-
+                    AddEventToActiveCycle(data, gSuspendEEStartEv);
                 }
                 else if ((eventName == "GC/SuspendEEStop"))
                 {
@@ -557,7 +560,7 @@ class GCMonitor
                         Timestamp = data.TimeStamp.ToString("o")
                     };
                     pauseStartTime = null;
-
+                    AddEventToActiveCycle(data, evData);
 
                 }
                 else if(eventName == "GC/RestartEEStart")
@@ -569,7 +572,7 @@ class GCMonitor
                             Timestamp = data.TimeStamp.ToString("o"),
                             ClrInstanceID = GetInt(data.PayloadByName("ClrInstanceID"))
                         };
-                    
+                        AddEventToActiveCycle(data, gcRestartEvStart);
                 }
                 else if (eventName == "GC/RestartEEStop")
                 {
@@ -580,6 +583,7 @@ class GCMonitor
                         Timestamp = data.TimeStamp.ToString("o"),                        
                         ClrInstanceID= GetInt(data.PayloadByName("ClrInstanceID"))
                     };
+                    AddEventToActiveCycle(data, gcRestartEvStop);
                 }
                 else if (eventName == "GC/PinObjectAtGCTime")
                 {
