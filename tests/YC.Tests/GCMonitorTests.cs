@@ -50,6 +50,7 @@ public class GCMonitorTests
                 Assert.Contains("GCStop", types);
             }
             Assert.Contains(cycles, c => c["Events"].Any(e => (string)e["EventType"] == "GCHeapStats"));
+            Assert.Contains(cycles, c => c["Events"].Any(e => (string)e["EventType"] == "GCMarkWithType"));
         }
     }
 
