@@ -34,6 +34,6 @@ internal static class YcProcess
         return dir;
     }
 
-    /// <summary>A process that is not .NET, killed when disposed.</summary>
+    /// <summary>A process that is not .NET; the caller kills it.</summary>
     public static Process StartSleep() => Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
 }
