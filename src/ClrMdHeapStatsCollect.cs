@@ -82,8 +82,9 @@ class HeapStatsCollector
                         while (obj < end)
                         {
                             ClrType type = runtime.Heap.GetObjectType(obj);
-                            // Assumes every address reached resolves to a type; a null type throws
-                            // out of the capture.
+                            // An address whose type cannot be resolved has no size to step by.
+                            if (type == null)
+                                break; // Can't walk any further in this segment
                             var typeName = type.Name;
 
                             ulong size;
@@ -111,9 +112,9 @@ class HeapStatsCollector
                             );
 
                             objectCount++;
-                            // Advances by the object's size, e.g. a 24-byte object at 0x1000 moves
-                            // to 0x1018.
-                            obj += type.GetSize(obj);
+                            // Advances by the object's size rounded up to the pointer size, e.g. a
+                            // 26-byte string at 0x1000 moves to 0x1020 on 64-bit.
+                            obj += (size + (ulong)runtime.PointerSize - 1) & ~((ulong)runtime.PointerSize - 1);
                         }
 
                     }
