@@ -318,6 +318,7 @@ class GCMonitor
         Console.CancelKeyPress += OnCancelKeyPress;
         session.Source.Clr.GCStart += data =>
         {
+            if (data.ProcessID != targetProcessPid) return; // Only monitor the target PID
             int countValue = data.Count;
 
             var gcCycle = new GCCycle
@@ -351,6 +352,7 @@ class GCMonitor
 
         session.Source.Clr.GCStop += data =>
         {
+            if (data.ProcessID != targetProcessPid) return; // Only monitor the target PID
             int euVal = data.Count;
 
             lock (activeCyclesLock)
@@ -380,6 +382,7 @@ class GCMonitor
 
         session.Source.Clr.GCHeapStats += data =>
         {
+            if (data.ProcessID != targetProcessPid) return; // Only monitor the target PID
             // The heap-stats event is attached before the search below, while its cycle is still
             // in activeCycles.
             AddEventToActiveCycle(data, new GCHeapStatsEvent
@@ -437,6 +440,7 @@ class GCMonitor
 
         session.Source.Clr.GCAllocationTick += data =>
         {
+            if (data.ProcessID != targetProcessPid) return; // Only monitor the target PID
             var allocationTickEv = new GCAllocationTickEvent
             {
                 EventType = "GCAllocationTick",
@@ -462,7 +466,6 @@ class GCMonitor
         };
         session.Source.Clr.All += data =>
         {
-            // This PID filter applies only to events handled in this callback.
             if (data.ProcessID != targetProcessPid) return; // Only monitor the target PID
             string eventName = data.EventName;
 
