@@ -115,7 +115,7 @@ class GCMonitor
 
         // This call blocks in session.Source.Process until ShutdownGCExport stops the session. If
         // the process is not elevated it returns at once, and the foreground writer thread then
-        // keeps the process alive until the timer completes the queue.
+        // keeps the process alive until the timer completes the queue (at once for -1).
         StartGCMonitor(targetPid, filePath); // Pass PID to the monitoring function
 
     }
@@ -294,6 +294,9 @@ class GCMonitor
         {
             Console.WriteLine("You must run this as Administrator.");
             Logger.Log("You must run this as Administrator.");
+            // With duration -1 no timer completes the queue, so it is completed here and the
+            // writer thread ends.
+            if (mode == -1) gcCycleQueue.CompleteAdding();
             return;
         }
 
@@ -743,10 +746,9 @@ class GCMonitor
     {
         Logger.Log("Inside the RotateIfNeeded method...");        
         string parentFolder = Directory.GetParent(System.Environment.CurrentDirectory).FullName;
-        // The file is found from the parent of the current directory plus "brilarel-gc", not from
-        // the filePath given to StartCapture. Rotation only happens when this path names the file
-        // being written.
-        string newLogFile = parentFolder + "/brilarel-gc/" + jsonLogFile+".json";
+        // The file checked is the one being written, in the folder given to StartCapture; rotated
+        // copies go to "brilarel-gc" beside the current directory.
+        string newLogFile = fileStream.Name;
 
         //make sure the log file exists before rotation
         if(!File.Exists(newLogFile))
