@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Microsoft.Diagnostics.Runtime;
 using Microsoft.Diagnostics.Runtime.Utilities.Pdb;
 using Microsoft.DiaSymReader;
@@ -125,8 +126,9 @@ internal static class StackFrameLineFormatter
 
     /// <summary>
     /// Tries ip and then ip - 1, first through ClrMD and then through the raw map. For a non-leaf
-    /// frame the IP is a return address, one past the call, so ip - 1 falls inside the calling
-    /// instruction. Checking ip != 0 avoids wrapping to ulong.MaxValue.
+    /// frame the IP is a return address, one past the call, which may begin the next statement, so
+    /// ip starts one byte back, inside the calling instruction. Checking ip != 0 avoids wrapping
+    /// to ulong.MaxValue.
     /// </summary>
     private static int TryResolveIlOffset(ClrStackFrame frame)
     {
@@ -135,6 +137,8 @@ internal static class StackFrameLineFormatter
             return CorIlMapInvalid;
 
         ulong ip = frame.InstructionPointer;
+        if (ip != 0 && frame.Thread?.StackTrace.FirstOrDefault() != frame)
+            ip--;
 
         int off = TryGetIlOffsetSafe(method, ip);
         if (off >= 0)

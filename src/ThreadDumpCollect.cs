@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Diagnostics.Runtime;
 using System.Web.Script.Serialization;
 using System.IO;
@@ -155,9 +156,9 @@ class ThreadDumpCollector
             foreach (var block in thread.BlockingObjects)
             {
                 Console.WriteLine("block.Taken->" + block.Taken);
-                // Only taken blocking objects count as waits; if a thread has several, the last
-                // one wins in the map.
-                if (block.Taken)
+                // Taken means the object is locked, so it counts as a wait only for a thread that
+                // does not own it; if a thread has several, the last one wins in the map.
+                if (block.Taken && (block.Owners == null || !block.Owners.Any(o => o != null && o.OSThreadId == thread.OSThreadId)))
                 {
                     threadWaitingMap[thread.OSThreadId] = block;
                 }

@@ -41,6 +41,8 @@ public class ThreadDumpTests
             typeof(BlockingObject).Assembly.GetType("Microsoft.Diagnostics.Runtime.Desktop.DesktopBlockingObject"),
             0x1000UL, true, 1, BlockingReason.Monitor, new[] { holder.Object });
         waiter.Setup(t => t.BlockingObjects).Returns(new List<BlockingObject> { block });
+        // ClrMD lists the lock among its holder's blocking objects too.
+        holder.Setup(t => t.BlockingObjects).Returns(new List<BlockingObject> { block });
 
         var lockType = new Mock<ClrType>();
         lockType.Setup(t => t.Name).Returns("Demo.LockType");
@@ -73,5 +75,28 @@ public class ThreadDumpTests
         Assert.Equal("\"Thread-1\" Thread.State: RUNNING", h.StackTrace[0]);
         Assert.Equal("    [Dead Thread]", d.StackTrace[1]);
         Assert.Null(w.OsBasePriority);
+    }
+
+    [Fact]
+    public void CallerFrameResolvesToItsCallNotTheNextStatement()
+    {
+        // The call ends the statement at IL 4; its return address 0x2000 begins the one at IL 12.
+        var method = new Mock<ClrMethod>();
+        method.Setup(m => m.GetILOffset(It.Is<ulong>(a => a < 0x2000))).Returns(4);
+        method.Setup(m => m.GetILOffset(It.Is<ulong>(a => a >= 0x2000))).Returns(12);
+        var thread = new Mock<ClrThread>();
+        var frames = new[] { new Mock<ClrStackFrame>(), new Mock<ClrStackFrame>() };
+        foreach (var frame in frames)
+        {
+            frame.Setup(f => f.Method).Returns(method.Object);
+            frame.Setup(f => f.InstructionPointer).Returns(0x2000UL);
+            frame.Setup(f => f.Thread).Returns(thread.Object);
+        }
+        thread.Setup(t => t.StackTrace).Returns(frames.Select(f => f.Object).ToList());
+
+        var resolve = typeof(StackFrameLineFormatter).GetMethod("TryResolveIlOffset", BindingFlags.NonPublic | BindingFlags.Static);
+        // The top frame's IP is the next instruction to run; below it, the IP is a return address.
+        Assert.Equal(12, resolve.Invoke(null, new object[] { frames[0].Object }));
+        Assert.Equal(4, resolve.Invoke(null, new object[] { frames[1].Object }));
     }
 }
