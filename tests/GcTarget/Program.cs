@@ -1,14 +1,12 @@
 using System;
-using System.Collections.Generic;
 using System.Threading;
 
-// Allocates in a loop so the runtime keeps collecting, until the process is killed.
-var kept = new List<byte[]>();
+// Allocates in a loop so the runtime keeps collecting, until the process is killed. Each array
+// lives for the next thousand, long enough to reach gen2, so background collections run too.
+var kept = new byte[1000][];
 Console.WriteLine("ready");
-while (true)
+for (long i = 0; ; i++)
 {
-    kept.Add(new byte[64 * 1024]);
-    if (kept.Count > 200)
-        kept.Clear();
+    kept[i % kept.Length] = new byte[64 * 1024];
     Thread.Sleep(1);
 }

@@ -49,8 +49,10 @@ public class GCMonitorTests
                 Assert.Contains("GCStart", types);
                 Assert.Contains("GCStop", types);
             }
-            Assert.Contains(cycles, c => c["Events"].Any(e => (string)e["EventType"] == "GCHeapStats"));
-            Assert.Contains(cycles, c => c["Events"].Any(e => (string)e["EventType"] == "GCMarkWithType"));
+            // A background collection runs while the target allocates, so its cycle holds
+            // allocation ticks and the pauses within it.
+            foreach (string type in new[] { "GCHeapStats", "GCMarkWithType", "GCAllocationTick", "GCSuspendEEStart", "GCRestartEEStop" })
+                Assert.Contains(cycles, c => c["Events"].Any(e => (string)e["EventType"] == type));
         }
     }
 
