@@ -87,20 +87,21 @@ class GCMonitor
 
         Logger.Log("GC duration " + duration + " seconds");
         Logger.Log("Start GC Capturing");
+        // Duration -1 never cancels, so capture runs until Ctrl+C. A duration of 0 cancels at
+        // once. Any other negative value makes CancelAfter throw, before the output file and the
+        // foreground writer thread are started.
+        var cts = new CancellationTokenSource();
+        if (captureDuration != -1)
+        {
+            cts.CancelAfter(TimeSpan.FromSeconds(captureDuration));  // Timeout for monitoring
+        }
+
         // This is the base name with no extension. RotateIfNeeded and GetNextRotatedLogFile build
         // their paths from it.
         jsonLogFile = "gc_output_" + targetPid;      
         StartJsonOutput(Path.Combine(filePath, "gc_output_" + targetPid + ".json"));
         // The writer thread starts before the session so that queued cycles have a consumer.
         StartJsonWriterThread();
-
-        // Duration -1 never cancels, so capture runs until Ctrl+C. A duration of 0 cancels at
-        // once. Any other negative value makes CancelAfter throw.
-        var cts = new CancellationTokenSource();
-        if (captureDuration != -1)
-        {
-            cts.CancelAfter(TimeSpan.FromSeconds(captureDuration));  // Timeout for monitoring
-        }
 
         ThreadPool.QueueUserWorkItem(_ =>
         {

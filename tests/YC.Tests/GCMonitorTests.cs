@@ -62,6 +62,9 @@ public class GCMonitorTests
         string dir = YcProcess.NewFolder();
         var r = YcProcess.Run("-gc", "1", dir, "abc");
         Assert.Contains("Invalid duration: abc", r.Out);
+        // A negative duration other than -1 fails before any output is started, and YC ends.
+        r = YcProcess.Run("-gc", "1", dir, "-5");
+        Assert.Equal(1, r.ExitCode);
         Assert.Empty(Directory.GetFiles(dir));
     }
 

@@ -21,9 +21,12 @@ internal static class YcProcess
         using (var p = Process.Start(psi))
         {
             var err = p.StandardError.ReadToEndAsync();
-            string output = p.StandardOutput.ReadToEnd();
+            var output = p.StandardOutput.ReadToEndAsync();
+            // A run that hangs is killed after a minute and fails on its exit code.
+            if (!p.WaitForExit(60000))
+                p.Kill();
             p.WaitForExit();
-            return (p.ExitCode, output, err.Result);
+            return (p.ExitCode, output.Result, err.Result);
         }
     }
 
