@@ -58,6 +58,8 @@ class HeapStatsCollector
                     // Ordinal keys so type names differing only by case or culture stay separate.
                     Dictionary<string, (int count, ulong totalSize)> typeSummary = new Dictionary<string, (int, ulong)>(StringComparer.Ordinal);
 
+                    // Objects start on pointer-size boundaries.
+                    ulong alignMask = (ulong)runtime.PointerSize - 1;
                     int segmentCount = 0;
                     foreach (var segment in runtime.Heap.Segments)
                     {
@@ -114,7 +116,7 @@ class HeapStatsCollector
                             objectCount++;
                             // Advances by the object's size rounded up to the pointer size, e.g. a
                             // 26-byte string at 0x1000 moves to 0x1020 on 64-bit.
-                            obj += (size + (ulong)runtime.PointerSize - 1) & ~((ulong)runtime.PointerSize - 1);
+                            obj += (size + alignMask) & ~alignMask;
                         }
 
                     }
