@@ -35,11 +35,11 @@ class HeapStatsCollector
 
         var snapshots = new List<List<ObjectStats>>(capacity: HeapStatsCaptureCount);
 
-        for (int ih = 1; ih <= HeapStatsCaptureCount; ih++)
+        for (int snapshotNumber = 1; snapshotNumber <= HeapStatsCaptureCount; snapshotNumber++)
         {
-            if (ih > 1)
+            if (snapshotNumber > 1)
             {
-                Console.WriteLine("Waiting {0} ms before heap snapshot {1}/{2}...", HeapStatsIntervalMilliseconds, ih, HeapStatsCaptureCount);
+                Console.WriteLine("Waiting {0} ms before heap snapshot {1}/{2}...", HeapStatsIntervalMilliseconds, snapshotNumber, HeapStatsCaptureCount);
                 Thread.Sleep(HeapStatsIntervalMilliseconds);
             }
             using (var dataTarget = DataTarget.AttachToProcess(pid, 5000, AttachFlag.Passive))
@@ -50,7 +50,7 @@ class HeapStatsCollector
                     return;
                 }
 
-                Console.WriteLine("=== Heap stats snapshot {0}/{1} ===", ih, HeapStatsCaptureCount);
+                Console.WriteLine("=== Heap stats snapshot {0}/{1} ===", snapshotNumber, HeapStatsCaptureCount);
 
                 var stats = new List<ObjectStats>();
                 if (runtime.Heap.CanWalkHeap)
@@ -103,14 +103,14 @@ class HeapStatsCollector
                                 break; // Can't walk any further in this segment
                             }
 
-                            if (!(typeSummary.TryGetValue(typeName, out var existing_Count)))
+                            if (!(typeSummary.TryGetValue(typeName, out var existing)))
                             {
-                                existing_Count = (0, 0);
+                                existing = (0, 0);
                             }
 
                             typeSummary[typeName] = (
-                                existing_Count.count + 1,
-                                existing_Count.totalSize + size
+                                existing.count + 1,
+                                existing.totalSize + size
                             );
 
                             objectCount++;
@@ -142,7 +142,7 @@ class HeapStatsCollector
                 snapshots.Add(stats);
 
                 string jsonOneSnapshot = ser.Serialize(stats);
-                string perSnapshotFileName = $"heap_stats_{pid}_{ih}.json";
+                string perSnapshotFileName = $"heap_stats_{pid}_{snapshotNumber}.json";
                 string perSnapshotPath = Path.Combine(filePath, perSnapshotFileName);
                 File.WriteAllText(perSnapshotPath, jsonOneSnapshot);
                 Console.WriteLine("Written JSON to " + perSnapshotPath);

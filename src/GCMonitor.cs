@@ -357,12 +357,12 @@ class GCMonitor
         session.Source.Clr.GCStop += data =>
         {
             if (data.ProcessID != targetProcessPid) return; // Only monitor the target PID
-            int euVal = data.Count;
+            int countValue = data.Count;
 
             lock (activeCyclesLock)
             {
                 // A GCStop with no matching active cycle is ignored.
-                if (activeCycles.TryGetValue(euVal, out var gcCycle))
+                if (activeCycles.TryGetValue(countValue, out var gcCycle))
                 {
 
                     gcCycle.Events.Add(new GCStopEvent
@@ -370,7 +370,7 @@ class GCMonitor
                         EventType = "GCStop",
                         EventName = data.EventName,
                         Timestamp = data.TimeStamp.ToString("o"),
-                        Count = euVal,
+                        Count = countValue,
                         ClrInstanceID = data.ClrInstanceID,
                         PauseDurationMSec = 0
 
@@ -413,11 +413,11 @@ class GCMonitor
                         var candidate = kv.Value;
                         var heapTime = data.TimeStamp;
 
-                        // If the body has a stop time and is within 200ms（heuristics）
+                        // If the candidate has a stop time and is within 200ms（heuristics）
                         if (!string.IsNullOrEmpty(candidate.StopTime) &&
-                            DateTime.TryParse(candidate.StopTime, out var bodyStopTime) &&
-                            heapTime >= bodyStopTime &&
-                            (heapTime - bodyStopTime).TotalMilliseconds < 200) // heuristics
+                            DateTime.TryParse(candidate.StopTime, out var candidateStopTime) &&
+                            heapTime >= candidateStopTime &&
+                            (heapTime - candidateStopTime).TotalMilliseconds < 200) // heuristics
                         {
                             closedCycle = candidate;
                             break;
@@ -490,7 +490,7 @@ class GCMonitor
                 }
                 else if (eventName == "GC/GlobalHeapHistory")
                 {
-                    var globalHeapHistroyEv = new GCGlobalHeapHistoryEvent
+                    var globalHeapHistoryEv = new GCGlobalHeapHistoryEvent
                     {
                         EventType = "GCGlobalHeapHistory",
                         EventName = eventName,
@@ -502,11 +502,11 @@ class GCMonitor
                         Gen2MaxSize = GetULong(data.PayloadByName("Gen2MaxSize")),
                         Timestamp = data.TimeStamp.ToString("o")
                     };
-                    AddEventToActiveCycle(data, globalHeapHistroyEv);
+                    AddEventToActiveCycle(data, globalHeapHistoryEv);
                 }
                 else if(eventName == "GC/PerHeapHistory")
                 {
-                    var perHeapHistroy = new GCPerHeapHistoryEvent
+                    var perHeapHistory = new GCPerHeapHistoryEvent
                     {
                         EventType = "GCPerHeapHistory",
                         EventName = eventName,                                                
@@ -535,7 +535,7 @@ class GCMonitor
                         ExtraGen0Commit = GetULong(data.PayloadByName("MemoryPressure")),
                         Timestamp = data.TimeStamp.ToString("o"),
                     };
-                    AddEventToActiveCycle(data, perHeapHistroy);                    
+                    AddEventToActiveCycle(data, perHeapHistory);                    
                 }              
                
                 else if (eventName == "GC/SuspendEEStart")
@@ -749,18 +749,18 @@ class GCMonitor
         string parentFolder = Directory.GetParent(System.Environment.CurrentDirectory).FullName;
         // The file checked is the one being written, in the folder given to StartCapture; rotated
         // copies go to "brilarel-gc" beside the current directory.
-        string newLogFile = fileStream.Name;
+        string jsonFile = fileStream.Name;
 
         //make sure the log file exists before rotation
-        if(!File.Exists(newLogFile))
+        if(!File.Exists(jsonFile))
         {
-            Logger.Log("JSON file does not exist " + newLogFile);
+            Logger.Log("JSON file does not exist " + jsonFile);
             return;
         }
 
         DateTime currentDay = DateTime.Now.Date;
         Logger.Log("Checking the log data with host date "+ currentDay);
-        DateTime fileCreationDate = File.GetCreationTime(newLogFile).Date;
+        DateTime fileCreationDate = File.GetCreationTime(jsonFile).Date;
         Logger.Log("fileCreationDate->"+ fileCreationDate);
         // The threshold is the creation date at midnight plus 1416 minutes (23 h 36 min), compared
         // with today's midnight. A file created on the 5th gives 5th 23:36. While today is the
@@ -779,10 +779,10 @@ class GCMonitor
 
             string rotatedFile = GetNextRotatedLogFile(parentFolder, jsonLogFile);
             Console.WriteLine("rotatedFile=>" + rotatedFile);
-            File.Copy(newLogFile, rotatedFile, true);
+            File.Copy(jsonFile, rotatedFile, true);
             // The creation time is reset to now so the next check measures from today. Without it,
             // every later write would rotate again.
-            File.SetCreationTime(newLogFile, DateTime.Now); // Reset creation time
+            File.SetCreationTime(jsonFile, DateTime.Now); // Reset creation time
 
             // Flush current writers
             jsonWriter.Flush();

@@ -269,7 +269,7 @@ class ThreadDumpCollector
                 uint holderOSId = owner.OSThreadId;
 
                 // find holding thread ...
-                ThreadDumpInfo waitingThreadInfo = null;
+                ThreadDumpInfo holderThreadInfo = null;
                 foreach (var thr in list)
                 {
                     // Convert thr.OSThreadId (( "0x484" )) to a uint or compare ints
@@ -279,14 +279,14 @@ class ThreadDumpCollector
 
                     if (parsedId == holderOSId)
                     {
-                        waitingThreadInfo = thr;
+                        holderThreadInfo = thr;
                         break;
                     }
                 }
 
-                if (waitingThreadInfo != null)
+                if (holderThreadInfo != null)
                 {
-                    ThreadDumpInfo blockingThreadInfo = null;
+                    ThreadDumpInfo waitingThreadInfo = null;
                     foreach (var thr in list)
                     {
                         string s = thr.OSThreadId.StartsWith("0x") ? thr.OSThreadId.Substring(2) : thr.OSThreadId;
@@ -299,16 +299,16 @@ class ThreadDumpCollector
 
                         if (parsedId == waitingOSId)
                         {
-                            blockingThreadInfo = thr;
+                            waitingThreadInfo = thr;
                             break;
                         }
                     }
                     // The holder records the waiter's name and the lock address it waits on;
                     // HoldingLocks is a set, so multiple waiters on one lock add it once.
-                    if (blockingThreadInfo != null)
+                    if (waitingThreadInfo != null)
                     {
-                        waitingThreadInfo.ThreadsBlockedByThis.Add(blockingThreadInfo.ThreadName);
-                        waitingThreadInfo.HoldingLocks.Add(blockingThreadInfo.WaitingOnLock);
+                        holderThreadInfo.ThreadsBlockedByThis.Add(waitingThreadInfo.ThreadName);
+                        holderThreadInfo.HoldingLocks.Add(waitingThreadInfo.WaitingOnLock);
                     }
                 }
             }
@@ -364,11 +364,11 @@ class ThreadDumpCollector
 
         // Snapshots are numbered from 1 and separated by a 10 s sleep; with three snapshots the
         // run takes at least 20 s.
-        for (int im = 1; im <= ThreadDumpCaptureCount; im++)
+        for (int snapshotNumber = 1; snapshotNumber <= ThreadDumpCaptureCount; snapshotNumber++)
         {
-            if (im > 1)
+            if (snapshotNumber > 1)
             {
-                Console.WriteLine("Waiting {0} ms before thread dump {1}/{2}...", ThreadDumpIntervalMilliseconds, im, ThreadDumpCaptureCount);
+                Console.WriteLine("Waiting {0} ms before thread dump {1}/{2}...", ThreadDumpIntervalMilliseconds, snapshotNumber, ThreadDumpCaptureCount);
                 System.Threading.Thread.Sleep(ThreadDumpIntervalMilliseconds);
             }
 
@@ -394,19 +394,19 @@ class ThreadDumpCollector
                     return;
                 }
 
-                Console.WriteLine("=== Thread dump snapshot {0}/{1} ===", im, ThreadDumpCaptureCount);
+                Console.WriteLine("=== Thread dump snapshot {0}/{1} ===", snapshotNumber, ThreadDumpCaptureCount);
                 var captureUtc = DateTime.UtcNow;
                 var threadDump = BuildThreadDumpList(runtime, pid, captureUtc);
                 // Snapshots kept in memory so the merged file is written only after all captures
                 // succeed.
-                var jsonTempPath = new ThreadDumpSnapshot { CapturedAt = FormatCapturedAtUtc(captureUtc), Threads = threadDump };
-                snapshots.Add(jsonTempPath);
+                var snapshot = new ThreadDumpSnapshot { CapturedAt = FormatCapturedAtUtc(captureUtc), Threads = threadDump };
+                snapshots.Add(snapshot);
 
-                string jsonOneTemp = ser.Serialize(jsonTempPath);
+                string jsonOneSnapshot = ser.Serialize(snapshot);
 
-                string perSnapshotFileName = $"thread_dump_{pid}_{im}.json";
+                string perSnapshotFileName = $"thread_dump_{pid}_{snapshotNumber}.json";
                 string perSnapshotPath = Path.Combine(filePath, perSnapshotFileName);
-                File.WriteAllText(perSnapshotPath, jsonOneTemp);
+                File.WriteAllText(perSnapshotPath, jsonOneSnapshot);
                 Console.WriteLine("Written JSON to " + perSnapshotPath);
             }
         }
