@@ -290,7 +290,6 @@ class GCMonitor
     {
 
         
-        int targetProcessPid = targetPid;
         if (TraceEventSession.IsElevated() != true)
         {
             Console.WriteLine("You must run this as Administrator.");
@@ -322,9 +321,7 @@ class GCMonitor
         Console.CancelKeyPress += OnCancelKeyPress;
         session.Source.Clr.GCStart += data =>
         {
-            if (data.ProcessID != targetProcessPid) return; // Only monitor the target PID
-            int countValue = data.Count;
-
+            if (data.ProcessID != targetPid) return; // Only monitor the target PID
             var gcCycle = new GCCycle
             {
                 Count = data.Count,
@@ -339,7 +336,7 @@ class GCMonitor
             {
                 // Cycles are keyed by the GC Count. A repeated Count replaces the earlier cycle,
                 // and that earlier cycle is never written.
-                activeCycles[countValue] = gcCycle;
+                activeCycles[data.Count] = gcCycle;
             }
 
             AddEventToActiveCycle(data, new GCStartEvent
@@ -356,7 +353,7 @@ class GCMonitor
 
         session.Source.Clr.GCStop += data =>
         {
-            if (data.ProcessID != targetProcessPid) return; // Only monitor the target PID
+            if (data.ProcessID != targetPid) return; // Only monitor the target PID
             int countValue = data.Count;
 
             lock (activeCyclesLock)
@@ -386,7 +383,7 @@ class GCMonitor
 
         session.Source.Clr.GCHeapStats += data =>
         {
-            if (data.ProcessID != targetProcessPid) return; // Only monitor the target PID
+            if (data.ProcessID != targetPid) return; // Only monitor the target PID
             // The heap-stats event is attached before the search below, while its cycle is still
             // in activeCycles.
             AddEventToActiveCycle(data, new GCHeapStatsEvent
@@ -444,7 +441,7 @@ class GCMonitor
 
         session.Source.Clr.GCAllocationTick += data =>
         {
-            if (data.ProcessID != targetProcessPid) return; // Only monitor the target PID
+            if (data.ProcessID != targetPid) return; // Only monitor the target PID
             var allocationTickEv = new GCAllocationTickEvent
             {
                 EventType = "GCAllocationTick",
@@ -470,7 +467,7 @@ class GCMonitor
         };
         session.Source.Clr.All += data =>
         {
-            if (data.ProcessID != targetProcessPid) return; // Only monitor the target PID
+            if (data.ProcessID != targetPid) return; // Only monitor the target PID
             string eventName = data.EventName;
 
             try
@@ -555,10 +552,9 @@ class GCMonitor
                 }
                 else if ((eventName == "GC/SuspendEEStop"))
                 {
-                    DateTime endTime = data.TimeStamp;
                     // When no SuspendEEStart came first, pauseStartTime is null and duration.Value
                     // throws. The catch below logs it.
-                    var duration = endTime - pauseStartTime;
+                    var duration = data.TimeStamp - pauseStartTime;
                     var evData = new GCEventData
                     {
                         EventName = "GC/SuspendEEStop",

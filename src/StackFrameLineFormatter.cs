@@ -339,9 +339,7 @@ internal static class StackFrameLineFormatter
                         if (!IsPlausibleSourceLine(pdbLine))
                             continue;
 
-                        // Widened to long so a large unsigned offset compares correctly instead of
-                        // wrapping negative.
-                        if ((long)(ulong)pt.Offset > ilOffset)
+                        if (pt.Offset > ilOffset)
                             continue;
 
                         if (!bestPt.HasValue || pt.Offset > bestPt.Value.Offset)

@@ -96,8 +96,7 @@ class ThreadDumpCollector
                         snap.UserProcessorTimeMs = (long)pt.UserProcessorTime.TotalMilliseconds;
                         snap.PrivilegedProcessorTimeMs = (long)pt.PrivilegedProcessorTime.TotalMilliseconds;
                         snap.TotalProcessorTimeMs = (long)pt.TotalProcessorTime.TotalMilliseconds;
-                        var st = pt.StartTime.ToUniversalTime();
-                        snap.StartTimeUtc = st;
+                        snap.StartTimeUtc = pt.StartTime.ToUniversalTime();
                     }
                     catch (InvalidOperationException)
                     {
@@ -179,7 +178,7 @@ class ThreadDumpCollector
                 foreach (var owner in blockingObj.Owners)
                 {
                     if (owner != null)
-                        Console.WriteLine("  Owned by OSId = " + FormatIDToHex((long)owner.OSThreadId));
+                        Console.WriteLine("  Owned by OSId = " + FormatIDToHex(owner.OSThreadId));
                 }
             }
             else
