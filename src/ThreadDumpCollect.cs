@@ -248,7 +248,7 @@ class ThreadDumpCollector
             list.Add(info);
         }
 
-        // STEP 2: Who is waiting on the locks this thread holds?
+        // Who is waiting on the locks this thread holds?
         foreach (var kv in threadWaitingMap)
         {
             uint waitingOSId = kv.Key;
